@@ -50,7 +50,7 @@ partial class Desk {
             mark.Children.Add(new Ellipse { Stroke = t.Done ? discInk : subInk, StrokeThickness = 1.45, Fill = t.Done ? discInk : Brushes.Transparent });
             if (t.Done) mark.Children.Add(new System.Windows.Shapes.Path { Data = Geometry.Parse("M5.5 10 L9 14 L15.5 7"), Stroke = Brushes.White, StrokeLineJoin = PenLineJoin.Round, StrokeThickness = 1.8 });
             var check = new Button { Content = mark, Width = 28, Height = 30, VerticalAlignment = VerticalAlignment.Center, FontSize = 19, ToolTip = t.Done ? "恢复待办" : "标为完成", FontFamily = new FontFamily("Segoe UI Symbol"), Foreground = Brushes.DimGray };
-            check.Click += delegate { if (t.Done) Toggle(t); else Finish(t, row, mark); };
+            check.Click += delegate { UpdateDone(t, check); };
             row.Children.Add(check);
             // Children.Count is the row's position, header included, before it is added. With 3
             // outstanding tasks listed first, positions 0 and 1 get a separator and 2 does not.
@@ -66,26 +66,26 @@ partial class Desk {
             row.MouseEnter += delegate { if (t.Done) del.Visibility = Visibility.Visible; };
             row.MouseLeave += delegate { if (t.Done) del.Visibility = Visibility.Collapsed; };
             // If Save fails, the task goes back at its old index, clamped to the list's bounds; an
-            // index of -1 becomes 0.
-            del.Click += delegate { var index = s.Tasks.IndexOf(t); s.Tasks.Remove(t); if (!Save()) { s.Tasks.Insert(Math.Min(Math.Max(index, 0), s.Tasks.Count), t); return; } Render(); };
+            // index of -1 becomes 0. A saved delete is kept with its index for the menu's undo.
+            del.Click += delegate { var index = s.Tasks.IndexOf(t); s.Tasks.Remove(t); if (!Save()) { s.Tasks.Insert(Math.Min(Math.Max(index, 0), s.Tasks.Count), t); return; } removed = t; this.index = index; Render(); };
             // Picture-only tasks with an empty title show their picture count instead.
             var title = new TextBlock { Foreground = mainInk, FontSize = 15, LineHeight = 23, Text = t.Title.Length == 0 ? "图片 (" + t.Photos.Count + ")" : t.Title, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 5, 2, 5), Cursor = Cursors.Hand, ToolTip = "点击编辑，按住上下拖动排序" };
             if (t.Done) { title.Foreground = dimInk; title.TextDecorations = TextDecorations.Strikethrough; }
             SortGesture(row, title, t);
             var due = new TextBlock { Text = t.Day == DateTime.Today ? "今天" : t.Day == DateTime.Today.AddDays(1) ? "明天" : t.Day.ToString(t.Day.Year == DateTime.Today.Year ? "MM/dd" : "yyyy/MM/dd"), ToolTip = t.Day.ToString("yyyy-MM-dd"), FontSize = 11, MinWidth = 33, TextAlignment = TextAlignment.Right, Margin = new Thickness(3, 0, 3, 0), VerticalAlignment = VerticalAlignment.Center, Foreground = t.Done ? dimInk : subInk };
             // Handled stops the press from bubbling to the row's mouse handlers.
-            due.Cursor = Cursors.Hand; due.ToolTip = "修改日期"; due.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs args) { args.Handled = true; if (! Pick(t.Day, CustomRow(due), out var pick)) return; t.Day = pick; if (!Save()) return; Render(); };
+            due.Cursor = Cursors.Hand; due.ToolTip = "修改日期"; due.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs args) { args.Handled = true; OpenMonth(due, t.Day, pick => { t.Day = pick; if (!Save()) return; Render(); }); };
             DockPanel.SetDock(due, Dock.Right); row.Children.Add(due);
             // Category and urgency buttons are only built for open tasks; finished rows show only
             // the date.
             if (!t.Done) {
                 var cat = new Button { MinWidth = 22, Width = 23, Content = Icon(t.Category, subInk, false), ToolTip = Kind(t.Category) + " · 点击改分类" };
                 DockPanel.SetDock(cat, Dock.Right); row.Children.Add(cat);
-                cat.Click += delegate { if (! Pick(t.Category, CustomRow(cat), out var pick)) return; t.Category = pick; if (!Save()) return; Render(); };
+                cat.Click += delegate { t.Category = t.Category == "work" ? "life" : "work"; if (!Save()) return; Render(); };
                 var urgency = new Button { MinWidth = 22, Width = 23 }; LevelButton(urgency, t);
                 DockPanel.SetDock(urgency, Dock.Right);
                 row.Children.Add(urgency);
-                urgency.Click += delegate { if (!Pick(t.Level, CustomRow(urgency), out var pick)) return; t.Level = pick; if (!Save()) return; Render(); };
+                urgency.Click += delegate { Pick(urgency, t.Priority, pick => { t.Priority = pick; if (!Save()) return; Render(); }); };
             }
             // Added last, the title fills the space left between the check button and the
             // right-docked controls.
@@ -109,7 +109,7 @@ partial class Desk {
         if (savedTimer == null) {
             archiveSymbol = btn.Content;
             savedTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1350) };
-            savedTimer.Tick += delegate { savedTimer.Stop(); Motion(btn, Button.MinHeightProperty, 30, editingTest); btn.Content = archiveSymbol; Tween(hint, UIElement.OpacityProperty, 0, editingTest); };
+            savedTimer.Tick += delegate { savedTimer.Stop(); Tween(btn, Button.MinHeightProperty, 30, editingTest); btn.Content = archiveSymbol; Tween(hint, UIElement.OpacityProperty, 0, editingTest); };
             w.Closed += delegate { savedTimer.Stop(); };
         }
         // Stopping first restarts the 1350 ms wait when the user archives again quickly.
@@ -124,6 +124,10 @@ partial class Desk {
         if (!editingTest) savedTimer.Start();
         else { if (hint.Opacity != 1) throw new Exception("feedback"); hint.Opacity = 0; btn.Content = archiveSymbol; }
     }
+    /// <summary>
+    /// Path data drawn as a stroke in the rows' secondary ink, as for the delete cross.
+    /// </summary>
+    FrameworkElement StrokeIcon(string data, double thickness) { return new System.Windows.Shapes.Path { Data = Geometry.Parse(data), Stroke = subInk, StrokeThickness = thickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, VerticalAlignment = VerticalAlignment.Center }; }
     void HistoryCount() { Get<Button>("history").ToolTip = "便签历史 (" + s.History.Count + ")"; }
     /// <summary>
     /// Accepts any string that BrushConverter parses, such as an ARGB hex code, and throws on one

@@ -1,7 +1,7 @@
 /*
  * Run loads the saved state, upgrades a few old settings once, and builds the note window from the
  * XAML string in ui. It then hooks every control to handlers that edit the shared state s, and
- * those handlers save through Save or SaveSoon. The window must be parsed into w before any Get
+ * those handlers save through Save or Flush. The window must be parsed into w before any Get
  * lookup, and the state must be read before the controls are filled from it. Run then takes one of
  * two paths. In normal mode it starts the timers and display hooks and runs the WPF Application
  * until the window closes. In test mode it runs a script that drives the real handlers, checks the
@@ -90,51 +90,12 @@ internal partial class Desk
             if (i.Day == DateTime.MinValue)
                 i.Day = DateTime.Today;
         Choose(s.LastCategory);
-        foreach (string k in new[]{"work","life"})
-        {
-            // Each button handler captures its own copy of the category name and passes it to
-            // Choose.
-            string pick=k;
-            Get<Button>(pick).Click+=delegate{Choose(pick);};
-        }
         HistoryCount();
         Get<Button>("archive").Click+=delegate{Archive();};
         Get<Button>("history").Click+=delegate{ShowHistory();};
         Get<Button>("today").Click+=delegate{day.SelectedDate=DateTime.Today;};
-        var dateLabel=Get<TextBlock>("date");
-        // press holds the mouse-down point in window coordinates. A move without the left button
-        // held sets it to a far-off point, so a later release can't count as a click.
-        Point press=new Point();
-        dateLabel.MouseLeftButtonDown+=delegate(object o,System.Windows.Input.MouseButtonEventArgs e)
-        {
-            press=e.GetPosition(w);
-            // A double click stops any opacity animation on the date label.
-            if(e.ClickCount>1)dateLabel.BeginAnimation(UIElement.OpacityProperty,null);
-        };
-        dateLabel.MouseMove+=delegate(object o,System.Windows.Input.MouseEventArgs e)
-        {
-            if(e.LeftButton!=System.Windows.Input.MouseButtonState.Pressed)press=new Point(-30000,-30000);
-        };
-        dateLabel.MouseLeftButtonUp+=delegate(object o,System.Windows.Input.MouseButtonEventArgs e)
-        {
-            Point p=e.GetPosition(w);
-            // A release within 3 px of the press counts as a click and cycles the level with
-            // priority%3+1: 1→2, 2→3, 3→1.
-            if(Math.Abs(p.X-press.X)<3&&Math.Abs(p.Y-press.Y)<3)
-            {
-                SelectLevel(priority%3+1);
-                SaveSoon();
-            }
-        };
-        // New tasks start at level 2. The priority button toggles: from 2 it goes to 3, and from 1
-        // or 3 it goes to 2.
+        // New tasks start at level 2.
         SelectLevel(2);
-        var priorityBtn=Get<Button>("priority");
-        priorityBtn.Click+=delegate(object o,RoutedEventArgs e)
-        {
-            SelectLevel(priority==2?3:2);
-            SaveSoon();
-        };
         DrawLight(1);
         ConfigureIdle();
         // An X of -99999 means no saved position, so the first area from Areas() is used.
@@ -170,10 +131,24 @@ internal partial class Desk
                 Archive();
             }
         };
-        // Note edits schedule a save. Input edits only update the placeholders, because a task is
-        // stored only on Commit.
-        note.TextChanged+=delegate{hints();SaveSoon();};
-        input.TextChanged+=delegate{hints();};
+        // Note edits go into s.Note and restart the 400 ms timer, whose Flush saves once typing
+        // pauses. Input edits only update the placeholders, because a task is stored only on
+        // Commit. The same scope drags the window or opens the month picker from the date label,
+        // and opens the urgency popup from the priority button.
+        var dateLabel=Get<TextBlock>("date");
+        var scope=new NoteScope{dateLabel=dateLabel,priorityBtn=Get<Button>("priority"),timer=timer,hints=hints,desk=this};
+        note.TextChanged+=scope.NoteChanged;
+        input.TextChanged+=scope.InputChanged;
+        dateLabel.MouseLeftButtonDown+=scope.DateMouseDown;
+        dateLabel.MouseMove+=scope.DateMouseMove;
+        dateLabel.MouseLeftButtonUp+=scope.DateMouseUp;
+        scope.priorityBtn.Click+=scope.PriorityClicked;
+        foreach (string k in new[]{"work","life"})
+        {
+            // Each button gets its own CategoryPick, which chooses that category and saves.
+            string pick=k;
+            Get<Button>(pick).Click+=new CategoryPick{owner=scope,pick=pick}.CategoryClicked;
+        }
         input.PreviewKeyDown+=delegate(object o,System.Windows.Input.KeyEventArgs e)
         {
             if(e.Key==System.Windows.Input.Key.Return&&(System.Windows.Input.Keyboard.Modifiers&System.Windows.Input.ModifierKeys.Shift)==0)
@@ -214,17 +189,7 @@ internal partial class Desk
                     n++;
                     string text=n==1?"主屏幕":"副屏 "+(n-1);
                     var item=new MenuItem{Header=text,IsChecked=now==dest};
-                    item.Click+=delegate
-                    {
-                        Rect target=Target(dest);
-                        w.Left=target.Left;
-                        w.Top=target.Top;
-                        // In compact mode the height becomes 141*Zoom, capped by the target's
-                        // height. Clamp then keeps the window inside the area before saving.
-                        if(compact)w.Height=Math.Min(Zoom*141,target.Height);
-                        Clamp();
-                        Save();
-                    };
+                    item.Click+=delegate{MoveTo(dest);};
                     move.Items.Add(item);
                 }
                 menu.Items.Add(move);
@@ -629,6 +594,7 @@ internal partial class Desk
         }
         else
         {
+            timer.Start();
             cadence.Start();
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged+=DisplayChanged;
             // SystemEvents is static and keeps its subscribers, so the handler is removed when the

@@ -75,18 +75,7 @@ partial class Desk
                 double dx = (now.X - start.X) * transform.M11, dy = (now.Y - start.Y) * transform.M22;
                 // Every move starts again from the rectangle saved on press, so the deltas never
                 // accumulate.
-                double left = original.Left, top = original.Top, width = original.Width, height = original.Height;
-                if (dir.Contains("e")) width = Math.Max(w.MinWidth, original.Width + dx);
-                if (dir.Contains("s")) height = Math.Max(w.MinHeight, original.Height + dy);
-                // West and north keep the opposite edge fixed: with Left 100, Width 300 (Right
-                // 400) and dx −50, the width becomes 350 and Left becomes 50. When MinWidth wins,
-                // Left becomes Right − MinWidth, so the panel does not slide.
-                if (dir.Contains("w")) { width = Math.Max(w.MinWidth, original.Width - dx); left = original.Right - width; }
-                if (dir.Contains("n")) { height = Math.Max(w.MinHeight, original.Height - dy); top = original.Bottom - height; }
-                w.Left = left;
-                w.Top = top;
-                w.Width = width;
-                w.Height = height;
+                Resize(dir, original, dx, dy);
                 y.Handled = true;
             };
             h.MouseLeftButtonUp += (x, y) => { if (h.IsMouseCaptured) h.ReleaseMouseCapture(); };
@@ -231,7 +220,7 @@ partial class Desk
                 // Tab leaves the menu for the neighbour of the anchor in this fixed order. Shift
                 // adds Length − 1, which wraps backwards: from "priority" (index 2), (2 + 5) % 6 =
                 // 1 gives "life".
-                var order = new[] { Get<Button>("work"), Get<Button>("life"), Get<Button>("priority"), input, day, Get<Button>("add") };
+                var order = new Control[] { Get<Button>("work"), Get<Button>("life"), Get<Button>("priority"), input, day, Get<Button>("add") };
                 int at = Array.IndexOf(order, anchor);
                 pop.IsOpen = false;
                 // An anchor missing from the order only closes the menu.
@@ -356,6 +345,8 @@ partial class Desk
     }
     void WatchImages(TextBox box, List<string> pictures, Action change)
     {
+        // Removes the picture at the button's Tag from this box's list, as a strip's × does.
+        void RemovePicture(object sender, Button button) { pictures.RemoveAt((int)button.Tag); change(); }
         box.PreviewKeyDown += delegate(object sender, KeyEventArgs e)
         {
             if ((e.Key == Key.V && (e.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0) ||

@@ -5,6 +5,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Serialization;
 
 public class Item
 {
@@ -34,4 +36,22 @@ public class State
     public List<string> Photos = new List<string>();
     public List<Entry> History = new List<Entry>();
     public List<Item> Tasks = new List<Item>();
+    /// <summary>
+    /// The idle opacity the menu shows and sets: NightAlpha under tone 3, QuietAlpha otherwise.
+    /// Not saved itself, since it stands for one of those two.
+    /// </summary>
+    [XmlIgnore] public double IdleAlpha { get { return Tone == 3 ? NightAlpha : QuietAlpha; } set { if (Tone == 3) NightAlpha = value; else QuietAlpha = value; } }
+    /// <summary>
+    /// The most pictures one task holds; fixed, not a setting.
+    /// </summary>
+    [XmlIgnore] public int PhotoMax = 9;
+    /// <summary>
+    /// The note's picture strip is open exactly while the note holds pictures.
+    /// </summary>
+    [XmlIgnore] public bool NoteImageOpen { get { return Photos.Count > 0; } }
+    /// <summary>
+    /// How data.xml is written: line breaks as character references, so a reader's line-end
+    /// normalization cannot turn "\r\n" in a title or the note into "\n".
+    /// </summary>
+    public static readonly XmlWriterSettings Writing = new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize };
 }
