@@ -39,17 +39,19 @@ partial class Desk
     {
         Rect[] areas = Areas();
         Rect was = Current();
+        // Inside an area, or at its top-left corner where the window is the larger of the two.
+        Func<Rect, bool> inside = a => w.Left >= a.Left && w.Top >= a.Top && (w.Left + w.Width <= a.Right || w.Left == a.Left) && (w.Top + w.Height <= a.Bottom || w.Top == a.Top);
         try
         {
             Rect gone = new Rect(areas.Max(a => a.Right) + 5000, areas.Min(a => a.Top) - 5000, w.Width, w.Height);
             Rect back = Target(gone);
             if (!areas.Contains(back)) throw new Exception("display gone");
             Place(back, gone.Left, gone.Top);
-            if (!back.Contains(Current()) && w.Left != back.Left) throw new Exception("place");
+            if (!inside(back)) throw new Exception("place");
             w.Left = back.Right - 10;
             w.Top = back.Bottom - 10;
             Clamp();
-            if (!areas.Any(a => a.Contains(Current()) || w.Left == a.Left && w.Top == a.Top)) throw new Exception("clamp");
+            if (!areas.Any(inside)) throw new Exception("clamp");
         }
         finally
         {
