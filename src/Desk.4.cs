@@ -340,16 +340,16 @@ internal partial class Desk
             s.Quiet=true;
             Wake();
             DateTime picked=DateTime.MinValue;
-            // Clicking the header's first button and then the 22nd cell must pick a date in the
-            // following month.
+            // Clicking the header's › (its second button) and then the 22nd cell must pick a date
+            // in the following month; its ‹ (first button) then goes back for the capture.
             var pop=Month(DateTime.Today,d=>picked=d);
             var page=(StackPanel)pop.Child;
             var chrome=(DockPanel)page.Children[0];
-            ((Button)chrome.Children[0]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)chrome.Children[1]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             var grid=(UniformGrid)page.Children[1];
             ((Button)grid.Children[21]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             if(picked.Month!=DateTime.Today.AddMonths(1).Month)throw new Exception("next month");
-            ((Button)((DockPanel)page.Children[0]).Children[1]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)((DockPanel)page.Children[0]).Children[0]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // The popup is not inside the window, so it gets the window's resources and font
             // before it is captured.
             pop.Resources=w.Resources;
@@ -412,11 +412,11 @@ internal partial class Desk
             if(input.Text!="draft"||s.Tasks[0].Title!="修改内容")throw new Exception("inline");
             input.Clear();
             root.UpdateLayout();
-            // Clicking the first row's leading button must mark the last task done and add exactly
-            // one Sparks to the frame.
+            // Clicking the first row's leading button must mark that task, the first by date, done
+            // and add exactly one Sparks to the frame.
             var celebrate=new Action(delegate{var box=(DockPanel)list.Children[0];((Button)box.Children[0]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));});
             celebrate();
-            if(!s.Tasks.Last().Done||Get<Grid>("frame").Children.OfType<Sparks>().Count()!=1)throw new Exception("celebrate");
+            if(!s.Tasks[0].Done||Get<Grid>("frame").Children.OfType<Sparks>().Count()!=1)throw new Exception("celebrate");
             // Collapse the 已完成 group through its real header click.
             var collapse=new Action(delegate
             {
@@ -451,9 +451,9 @@ internal partial class Desk
             enc.Frames.Add(BitmapFrame.Create(shot));
             using(var outs = File.Create("work/v24.png")) enc.Save(outs);
             celebrate();
-            // Clicking the same button again must undo the completion, and it still adds a second
-            // Sparks.
-            if(s.Tasks.Last().Done||Get<Grid>("frame").Children.OfType<Sparks>().Count()!=2)throw new Exception("undo spark");
+            // The first row is now the task that restore reopened, so the click completes it again
+            // and adds a third Sparks.
+            if(!keep.Done||Get<Grid>("frame").Children.OfType<Sparks>().Count()!=3)throw new Exception("undo spark");
             // From 350×578, each edge is dragged 20 px outward. West and east edges must give
             // width 370, and north and south edges height 598. Shrinking by 300 must stop at the
             // 316×450 minimum, and growing by 120,80 must save 470×658.
