@@ -477,9 +477,10 @@ internal partial class Desk
             s.Tasks.Clear();
             foreach(Sparks spark in Get<Grid>("frame").Children.OfType<Sparks>().ToList())Get<Grid>("frame").Children.Remove(spark);
             var pasted=new DataObject();pasted.SetData(DataFormats.Bitmap,shot);
-            // Text-only data must not count as a paste. A Bitmap entry and a PNG stream must both
-            // be accepted.
+            // Text-only data and a picture file that is missing must not count as a paste. A
+            // Bitmap entry and a PNG stream must both be accepted.
             if(PasteImages(new DataObject(DataFormats.UnicodeText,"纯文本"),draftPics,DraftStrip))throw new Exception("paste text");
+            if(PasteImages(new DataObject(DataFormats.FileDrop,new[]{Path.ChangeExtension(path,".png")}),draftPics,DraftStrip))throw new Exception("paste missing file");
             if(!PasteImages(pasted,draftPics,DraftStrip))throw new Exception("bitmap");
             var second=new DataObject();var memory=new System.IO.MemoryStream();
             var portable=new PngBitmapEncoder();

@@ -1,8 +1,9 @@
 /*
  * Places the window on the displays: the work areas of all screens with the primary first, the
  * area a rectangle belongs to, keeping the window inside it after a drag, a move to another
- * display or a display change, and the shared edge resize. Like Handles, it treats w.Left and
- * w.Top as the same pixels the screens report. Lower keeps the widget behind other windows.
+ * display or a display change, and the shared edge resize. The screens report device pixels;
+ * Areas turns them into the device-independent units of w.Left and w.Top, as Handles does with
+ * the pointer. Lower keeps the widget behind other windows.
  */
 using System;
 using System.Linq;
@@ -17,8 +18,10 @@ partial class Desk
 
     Rect[] Areas()
     {
+        // At 150% the primary screen is 1920 pixels and 1280 units wide, so k is 2/3.
+        double k = SystemParameters.PrimaryScreenWidth / Forms.Screen.PrimaryScreen.Bounds.Width;
         return Forms.Screen.AllScreens.OrderBy(x => !x.Primary)
-            .Select(x => new Rect(x.WorkingArea.X, x.WorkingArea.Y, x.WorkingArea.Width, x.WorkingArea.Height)).ToArray();
+            .Select(x => new Rect(x.WorkingArea.X * k, x.WorkingArea.Y * k, x.WorkingArea.Width * k, x.WorkingArea.Height * k)).ToArray();
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ partial class Desk
             Point start = new Point(); Rect original = new Rect(); Matrix transform = Matrix.Identity;
             h.MouseLeftButtonDown += (x, y) =>
             {
-                start = y.GetPosition(w);
+                start = w.PointToScreen(y.GetPosition(w));
                 original = new Rect(w.Left, w.Top, w.Width, w.Height);
                 // Read on each press, so a move to a monitor with a different scale uses the
                 // current factors.
@@ -69,10 +69,11 @@ partial class Desk
             {
                 if (!h.IsMouseCaptured)
                     return;
-                // Example at 150% scale: a 10-unit pointer move gives M11 = 1.5 and dx = 15.
-                Point now = y.GetPosition(w);
-                // w.Left/w.Top are device pixels, but mouse coordinates are DPI-scaled.
-                double dx = (now.X - start.X) * transform.M11, dy = (now.Y - start.Y) * transform.M22;
+                // Example at 150% scale: a 15-pixel pointer move gives M11 = 1.5 and dx = 10.
+                Point now = w.PointToScreen(y.GetPosition(w));
+                // Screen points do not shift when a west or north drag moves the window; they are
+                // device pixels, while w.Left/w.Top are device-independent units.
+                double dx = (now.X - start.X) / transform.M11, dy = (now.Y - start.Y) / transform.M22;
                 // Every move starts again from the rectangle saved on press, so the deltas never
                 // accumulate.
                 Resize(dir, original, dx, dy);
@@ -318,9 +319,9 @@ partial class Desk
                 // DataObject file lists can come from another process and contain a server name.
                 // Only plain local drive paths are accepted; avoid touching UNC/network resources.
                 if (!System.Text.RegularExpressions.Regex.IsMatch(file, "^[A-Za-z]:\\\\.*\\.(png|jpe?g|bmp|gif|tiff?|webp)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
-                // Unlike the PNG branch, a file that cannot be opened or decoded throws out to the
-                // caller.
-                using (FileStream stream = File.OpenRead(file)) pictures.Add(LoadPicture(stream, 0));
+                // As in the PNG branch, a file that cannot be opened or decoded is skipped.
+                try { using (FileStream stream = File.OpenRead(file)) pictures.Add(LoadPicture(stream, 0)); }
+                catch { }
             }
         // Bitmap data is tried only when nothing else gave a picture; Clipboard.GetImage fills in
         // when the object has no BitmapSource. The conversion to Bgr32 drops alpha.
@@ -352,7 +353,7 @@ partial class Desk
             if ((e.Key == Key.V && (e.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0) ||
                 (e.Key == Key.Insert && (e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0))
             {
-                e.Handled = true; PasteImages(Clipboard.GetDataObject(), pictures, change);
+                e.Handled = PasteImages(Clipboard.GetDataObject(), pictures, change);
             }
             else if (e.Key == Key.Back && box.CaretIndex == 0 && box.SelectionLength == 0 && pictures.Count > 0)
             {
@@ -364,8 +365,8 @@ partial class Desk
                 box.CaretIndex = 0; Keyboard.Focus(box);
             }
         };
-        // Covers paste routes other than the two shortcuts above; the text paste is cancelled only
-        // when pictures were taken.
+        // Covers the other paste routes, and the two shortcuts above when they took no picture;
+        // the text paste is cancelled only when pictures were taken.
         DataObject.AddPastingHandler(box, delegate(object sender, DataObjectPastingEventArgs e)
         {
             IDataObject data = e.SourceDataObject;
