@@ -3,8 +3,8 @@
  * and a scroll eased over several frames. Each HistoryCard shows one entry and can expand into an
  * editable text box. Only one card is open at a time: scope.current is its slot and scope.finish
  * is its close routine. Opening another card or entering selection first asks that routine to
- * save, and stops if saving fails. Edits and deletions change hj.s, call hj.Save, and put the old
- * values back when it returns false.
+ * save, and stops if saving fails. Edits and deletions change desk.s, call desk.Save, and put the
+ * old values back when it returns false.
  */
 using System;
 using System.Collections.Generic;
@@ -23,13 +23,13 @@ partial class Desk
         {
             // While selecting, the counter shows how many entries are chosen; otherwise it shows
             // the total number of archives.
-            counter.Text = selecting ? "已选 " + chosen.Count : hj.s.History.Count + " 条";
+            counter.Text = selecting ? "已选 " + chosen.Count : desk.s.History.Count + " 条";
             select.Content = selecting ? "取消" : "选择";
-            select.Visibility = hj.s.History.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            select.Visibility = desk.s.History.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             // The Contains check keeps the empty placeholder from being added twice.
-            if (hj.s.History.Count == 0 && !panel.Children.Contains(emptyHistory)) panel.Children.Add(emptyHistory);
+            if (desk.s.History.Count == 0 && !panel.Children.Contains(emptyHistory)) panel.Children.Add(emptyHistory);
             footer.Visibility = selecting ? Visibility.Visible : Visibility.Collapsed;
-            all.Content = chosen.Count == hj.s.History.Count ? "取消全选" : "全选";
+            all.Content = chosen.Count == desk.s.History.Count ? "取消全选" : "全选";
             remove.IsEnabled = chosen.Count > 0;
             remove.Opacity = remove.IsEnabled ? 1 : 0.45;
             remove.Content = chosen.Count == 0 ? "删除" : "删除 (" + chosen.Count + ")";
@@ -64,7 +64,7 @@ partial class Desk
         {
             // A count comparison decides the direction. With 5 entries and 5 chosen it clears the
             // set; with 3 of 5 chosen it adds the rest.
-            if (chosen.Count == hj.s.History.Count) chosen.Clear(); else chosen.UnionWith(hj.s.History);
+            if (chosen.Count == desk.s.History.Count) chosen.Clear(); else chosen.UnionWith(desk.s.History);
             refresh();
         }
 
@@ -85,15 +85,15 @@ partial class Desk
         {
             if (!selecting || chosen.Count == 0) return;
             // The confirmation is skipped under editingTest, and No is the default answer.
-            if (!hj.editingTest && MessageBox.Show(dialog, "确定删除选中的 " + chosen.Count + " 条便签存档吗？删除后无法在应用内恢复。", "删除便签存档", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-            List<Entry> previous = hj.s.History;
+            if (!desk.editingTest && MessageBox.Show(dialog, "确定删除选中的 " + chosen.Count + " 条便签存档吗？删除后无法在应用内恢复。", "删除便签存档", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            List<Entry> previous = desk.s.History;
             // A new list is assigned instead of removing items in place, so previous stays whole
             // for the rollback. Example: History [A, B, C] with B chosen becomes [A, C]; if saving
             // fails it returns to [A, B, C], and the cards and selection are left as they were.
-            hj.s.History = previous.Where(record => !chosen.Contains(record)).ToList();
-            if (!hj.Save())
+            desk.s.History = previous.Where(record => !chosen.Contains(record)).ToList();
+            if (!desk.Save())
             {
-                hj.s.History = previous;
+                desk.s.History = previous;
             }
             else
             {
@@ -105,7 +105,7 @@ partial class Desk
                     cards.Remove(record);
                     refreshers.Remove(record);
                 }
-                hj.HistoryCount();
+                desk.HistoryCount();
                 leave();
             }
         }
@@ -234,7 +234,7 @@ partial class Desk
         {
             // Buttons join the controls strip in the order they are added, each 3 pixels from the
             // previous one.
-            Button button = new Button { Content = title, ToolTip = hint, Width = width, Height = 22, FontSize = 11, Background = scope.hj.Ink("#BFFFFFFF"), Foreground = scope.hj.Ink("#262624"), Margin = new Thickness(3, 0, 0, 0) };
+            Button button = new Button { Content = title, ToolTip = hint, Width = width, Height = 22, FontSize = 11, Background = scope.desk.Ink("#BFFFFFFF"), Foreground = scope.desk.Ink("#262624"), Margin = new Thickness(3, 0, 0, 0) };
             controls.Children.Add(button);
             return button;
         }
@@ -249,8 +249,8 @@ partial class Desk
             double height = Math.Max(60, Math.Ceiling(full.DesiredSize.Height) + 10) + (photos.Count > 0 ? 55 : 0);
             // The tween starts only when the height changes by more than 0.1, so keystrokes that
             // keep the height don't restart it.
-            if (Math.Abs(slot.Height - height) > 0.1) scope.hj.Tween(slot, FrameworkElement.HeightProperty, height, scope.hj.editingTest);
-            if (!scope.hj.editingTest)
+            if (Math.Abs(slot.Height - height) > 0.1) scope.desk.Tween(slot, FrameworkElement.HeightProperty, height, scope.desk.editingTest);
+            if (!scope.desk.editingTest)
             {
                 scope.settle.Stop();
                 // Restarting settle lets SettleTick scroll the resized card into view once the
@@ -263,7 +263,7 @@ partial class Desk
         {
             // The strip is rebuilt from the working photo list with reload as its callback, and
             // then the card is resized to match.
-            scope.hj.Strip(pictures, photos, reload);
+            scope.desk.Strip(pictures, photos, reload);
             resizeEntry();
         }
 
@@ -276,7 +276,7 @@ partial class Desk
                 // photos is a working copy, so photo changes reach the entry only when CloseEntry
                 // saves them.
                 photos.AddRange(record.entry.Photos);
-                scope.hj.Strip(pictures, photos, reload);
+                scope.desk.Strip(pictures, photos, reload);
             }
             else pictures.Visibility = Visibility.Collapsed;
             // Hidden rather than Collapsed keeps the layout of the summary, controls and text box
@@ -286,12 +286,12 @@ partial class Desk
             // A closed card's text box takes no clicks or tab focus.
             full.IsHitTestVisible = full.IsTabStop = on;
             // A closed card is 54 pixels high; an open one is sized by ResizeEntry.
-            if (on) resizeEntry(); else scope.hj.Tween(slot, FrameworkElement.HeightProperty, 54, scope.hj.editingTest);
-            scope.hj.Tween(tint, UIElement.OpacityProperty, on ? 1 : 0, scope.hj.editingTest);
+            if (on) resizeEntry(); else scope.desk.Tween(slot, FrameworkElement.HeightProperty, 54, scope.desk.editingTest);
+            scope.desk.Tween(tint, UIElement.OpacityProperty, on ? 1 : 0, scope.desk.editingTest);
             // The card's RenderTransform must be a ScaleTransform; closed cards shrink to 0.978.
             ScaleTransform zoom = (ScaleTransform)card.RenderTransform;
             foreach (DependencyProperty axis in new[] { ScaleTransform.ScaleXProperty, ScaleTransform.ScaleYProperty })
-                scope.hj.Motion(zoom, axis, on ? 1 : 0.978, scope.hj.editingTest);
+                scope.desk.Motion(zoom, axis, on ? 1 : 0.978, scope.desk.editingTest);
         }
 
         /// <summary>收起卡片，需要时先保存修改；保存失败返回 false。</summary>
@@ -315,7 +315,7 @@ partial class Desk
                 // fails.
                 record.entry.Photos = photos.ToList();
                 record.entry.Body = full.Text;
-                if (!scope.hj.Save())
+                if (!scope.desk.Save())
                 {
                     record.entry.Photos = oldPhotos;
                     record.entry.Body = body;
@@ -349,7 +349,7 @@ partial class Desk
             scope.current = slot;
             scope.finish = closeEntry;
             toggle(true);
-            if (!scope.hj.editingTest)
+            if (!scope.desk.editingTest)
             {
                 full.Focus();
                 full.CaretIndex = 0;
@@ -392,25 +392,25 @@ partial class Desk
         {
             // Nothing is inserted if the card cannot be saved and closed.
             if (!closeEntry(true)) return;
-            scope.hj.s.Photos.AddRange(record.entry.Photos);
+            scope.desk.s.Photos.AddRange(record.entry.Photos);
             // The body goes on a new line only when the note already has text; an empty body adds
             // nothing.
-            if (record.entry.Body.Length > 0) scope.hj.note.AppendText((scope.hj.note.Text.Length > 0 ? Environment.NewLine : "") + record.entry.Body);
-            scope.hj.UpdateNoteStrip();
+            if (record.entry.Body.Length > 0) scope.desk.note.AppendText((scope.desk.note.Text.Length > 0 ? Environment.NewLine : "") + record.entry.Body);
+            scope.desk.UpdateNoteStrip();
             scope.dialog.Close();
-            scope.hj.note.Focus();
-            scope.hj.note.CaretIndex = scope.hj.note.Text.Length;
-            scope.hj.note.ScrollToEnd();
+            scope.desk.note.Focus();
+            scope.desk.note.CaretIndex = scope.desk.note.Text.Length;
+            scope.desk.note.ScrollToEnd();
         }
 
         public void RefreshMark()
         {
             bool marked = scope.chosen.Contains(record.entry);
             circle.Visibility = scope.selecting ? Visibility.Visible : Visibility.Collapsed;
-            circle.Background = marked ? scope.hj.Ink("#262629") : Brushes.Transparent;
-            circle.BorderBrush = marked ? scope.hj.Ink("#262629") : scope.hj.Ink("#AEADB1");
+            circle.Background = marked ? scope.desk.Ink("#262629") : Brushes.Transparent;
+            circle.BorderBrush = marked ? scope.desk.Ink("#262629") : scope.desk.Ink("#AEADB1");
             tick.Visibility = marked ? Visibility.Visible : Visibility.Hidden;
-            card.Background = scope.hj.Ink(marked ? "#FFF3CB" : "#F2F2F5");
+            card.Background = scope.desk.Ink(marked ? "#FFF3CB" : "#F2F2F5");
             // In selection mode the text moves 42 pixels right to make room for the circle.
             stamp.Margin = new Thickness(scope.selecting ? 42 : 12, 6, 0, 0);
             summary.Margin = new Thickness(scope.selecting ? 42 : 12, 23, 12, 0);

@@ -16,7 +16,7 @@ partial class Desk
 {
     private sealed partial class HistoryScope
     {
-        public Desk hj;
+        public Desk desk;
         public Window dialog;
         public StackPanel panel;
         public ScrollViewer scroll;
@@ -43,7 +43,7 @@ partial class Desk
 
         public HistoryScope(Desk desk)
         {
-            hj = desk;
+            this.desk = desk;
             refresh = RefreshView; leave = LeaveSelection; begin = BeginSelection; toggleAll = ToggleAll; erase = Erase;
             glide = Glide; smoothTo = SmoothTo; wheel = Wheel; chooseRecord = ChooseRecord;
             settle.Tick += SettleTick;
