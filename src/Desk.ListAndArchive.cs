@@ -67,7 +67,7 @@ partial class Desk {
             row.MouseLeave += delegate { if (t.Done) del.Visibility = Visibility.Collapsed; };
             // If Save fails, the task goes back at its old index, clamped to the list's bounds; an
             // index of -1 becomes 0. A saved delete is kept with its index for the menu's undo.
-            del.Click += delegate { var index = s.Tasks.IndexOf(t); s.Tasks.Remove(t); if (!Save()) { s.Tasks.Insert(Math.Min(Math.Max(index, 0), s.Tasks.Count), t); return; } removed = t; this.index = index; Render(); };
+            del.Click += delegate { var index = s.Tasks.IndexOf(t); s.Tasks.Remove(t); if (!Save()) { s.Tasks.Insert(Math.Min(Math.Max(index, 0), s.Tasks.Count), t); return; } removed = t; removedIndex = index; Render(); };
             // Picture-only tasks with an empty title show their picture count instead.
             var title = new TextBlock { Foreground = mainInk, FontSize = 15, LineHeight = 23, Text = t.Title.Length == 0 ? "图片 (" + t.Photos.Count + ")" : t.Title, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 5, 2, 5), Cursor = Cursors.Hand, ToolTip = "点击编辑，按住上下拖动排序" };
             if (t.Done) { title.Foreground = dimInk; title.TextDecorations = TextDecorations.Strikethrough; }

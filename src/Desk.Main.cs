@@ -32,7 +32,7 @@ internal partial class Desk {
     string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QingJianDesk", "data.xml");
     XmlSerializer xml = new XmlSerializer(typeof(State)); DateTime lastDate = DateTime.Today;
     /// <summary>
-    /// priority indexes levels, so the default 2 picks factor 1, the middle of five.
+    /// s.FontStep indexes levels, so the default step 2 picks factor 1, the middle of five.
     /// </summary>
     readonly double[] levels = {0.86, 0.93, 1, 1.12, 1.25}; int priority = 2;
     readonly HashSet<string> touchedImages = new HashSet<string>(); readonly List<string> draftPics = new List<string>(); DatePicker day = new DatePicker();
@@ -41,7 +41,7 @@ internal partial class Desk {
     DispatcherTimer checkBlur = new DispatcherTimer{Interval = TimeSpan.FromMilliseconds(4000)};
     readonly Stopwatch fadeWatch=new Stopwatch(); double light=1, sourceLight=1, targetLight=1;
     /// <summary>
-    /// fonts and choicesText are parallel arrays: index i pairs a font family with its label.
+    /// fonts and fontLabels are parallel arrays: index i pairs a font family with its label.
     /// </summary>
-    readonly string[] fonts = { "Noto Sans SC", "DengXian", "Microsoft YaHei UI" }; readonly string[] choicesText = { "现代黑体", "轻盈等线", "微软雅黑" };
+    readonly string[] fonts = { "Noto Sans SC", "DengXian", "Microsoft YaHei UI" }; readonly string[] fontLabels = { "现代黑体", "轻盈等线", "微软雅黑" };
 }

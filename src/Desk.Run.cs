@@ -195,17 +195,17 @@ internal partial class Desk
                 menu.Items.Add(move);
             }
             var undo=new MenuItem{Header="撤销上次删除",IsEnabled=removed!=null};
-            // The task is reinserted at index, capped to the list length: index 5 with 3 tasks
-            // appends at position 3. Clearing removed disables undo until another delete.
-            undo.Click+=delegate{s.Tasks.Insert(Math.Min(index,s.Tasks.Count),removed);removed=null;Render(null);Save();};
+            // The task is reinserted at removedIndex, capped to the list length: index 5 with 3
+            // tasks appends at position 3. Clearing removed disables undo until another delete.
+            undo.Click+=delegate{s.Tasks.Insert(Math.Min(removedIndex,s.Tasks.Count),removed);removed=null;Render(null);Save();};
             menu.FontSize=13.0*Zoom;
             var f=new MenuItem{Header="字体样式"};
             for(int i=0;i<fonts.Length;i++)
             {
                 int chosen=i;
-                // One entry per fonts element, each shown in its own face. choicesText must have
+                // One entry per fonts element, each shown in its own face. fontLabels must have
                 // at least fonts.Length labels.
-                var item=new MenuItem{Header=choicesText[i],FontFamily=Face(i),IsChecked=i==s.FaceIndex};
+                var item=new MenuItem{Header=fontLabels[i],FontFamily=Face(i),IsChecked=i==s.FaceIndex};
                 item.Click+=delegate{SetFace(chosen);Save();};
                 f.Items.Add(item);
             }

@@ -67,11 +67,11 @@ partial class Desk
     private sealed class TonePick
     {
         public MenuScope menu;
-        public int k;
+        public int tone;
 
         public void ToneClicked(object sender, RoutedEventArgs e)
         {
-            menu.desk.s.Tone = k;
+            menu.desk.s.Tone = tone;
             // The theme is reapplied first. Then the last category is chosen again so its colours
             // follow the new tone, and the light is redrawn.
             menu.desk.Theme();
@@ -84,13 +84,13 @@ partial class Desk
     private sealed class AlphaPick
     {
         public MenuScope menu;
-        public int p;
+        public int percent;
 
         public void AlphaClicked(object sender, RoutedEventArgs e)
         {
-            // Tone 3 keeps its own transparency in NightAlpha; other tones use QuietAlpha. p is a
-            // percentage, so 80 stores 0.8.
-            if (menu.desk.s.Tone == 3) menu.desk.s.NightAlpha = p / 100d; else menu.desk.s.QuietAlpha = p / 100d;
+            // Tone 3 keeps its own transparency in NightAlpha; other tones use QuietAlpha. percent is
+            // a percentage, so 80 stores 0.8.
+            if (menu.desk.s.Tone == 3) menu.desk.s.NightAlpha = percent / 100d; else menu.desk.s.QuietAlpha = percent / 100d;
             menu.desk.DrawLight(menu.desk.light);
             menu.desk.Save();
         }

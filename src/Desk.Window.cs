@@ -125,7 +125,7 @@ partial class Desk
     /// The last deleted task and its place in s.Tasks, for the menu's 撤销上次删除.
     /// </summary>
     Item removed;
-    int index;
+    int removedIndex;
     IntPtr handle;
     double Zoom { get { return levels[s.FontStep]; } }
     double IdleAlpha { get { return s.IdleAlpha; } }

@@ -378,10 +378,10 @@ partial class Desk
         try
         {
             var bitmap = Picture(id, 0); // decode the original; PNG sizes are naturally small here
-            Rect areaR = SystemParameters.WorkArea;
+            Rect area = SystemParameters.WorkArea;
             // The window fits the picture plus room for chrome, at least 370×270 and at most
             // 79%×80% of the work area. A 1000×600 image in a 1920×1040 area gives 1032×664.
-            var viewer = new Window { Owner = Window.GetWindow(source), Title = "图片预览", ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Ink("#19191C"), Width = Math.Min(areaR.Width * .79, Math.Max(370, bitmap.PixelWidth + 32)), Height = Math.Min(areaR.Height * .8, Math.Max(270, bitmap.PixelHeight + 64)) };
+            var viewer = new Window { Owner = Window.GetWindow(source), Title = "图片预览", ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Ink("#19191C"), Width = Math.Min(area.Width * .79, Math.Max(370, bitmap.PixelWidth + 32)), Height = Math.Min(area.Height * .8, Math.Max(270, bitmap.PixelHeight + 64)) };
             var image = new Image { Source = bitmap, Stretch = Stretch.Uniform, Cursor = Cursors.Hand };
             var scroll = new ScrollViewer { Content = image, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
             image.MouseLeftButtonDown += delegate(object x, MouseButtonEventArgs y) { viewer.Close(); y.Handled = true; };

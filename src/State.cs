@@ -12,10 +12,10 @@ public class Item
 {
     public string Title, Category;
     public bool Done, Bold, Italic;
+    public int Priority = 2;
     /// <summary>
     /// Until set, Day keeps DateTime's default, DateTime.MinValue.
     /// </summary>
-    public int Priority = 2;
     public DateTime Day;
     public List<string> Photos = new List<string>();
 }
