@@ -468,11 +468,10 @@ partial class Desk
         row.Children.Add(box);
         inline = box;
 
-        Action<bool> finish = null;
         // finish clears finishLine first, so a focus loss triggered by Render finds a different
         // finishLine and does not save twice. Saving flattens line breaks, so "a\r\nb" becomes "a
         // b", and writes the title and the photos together.
-        finish = save =>
+        Action<bool> finish = save =>
         {
             finishLine = null;
             if (save)
@@ -613,7 +612,7 @@ partial class Desk
         };
         label.MouseLeftButtonDown += (sender, e) =>
         {
-            start = e.GetPosition(this.w);
+            start = e.GetPosition(w);
             line.Visibility = Visibility.Hidden;
             drag = false; dest = -1; auto.Stop();
             label.Focus();
@@ -624,7 +623,7 @@ partial class Desk
         label.MouseMove += (sender, e) =>
         {
             if (!label.IsMouseCaptured) return;
-            if (!drag && Math.Abs(e.GetPosition(this.w).Y - start.Y) > 4)
+            if (!drag && Math.Abs(e.GetPosition(w).Y - start.Y) > 4)
             {
                 // CanContentScroll false makes the scroll offset count pixels instead of whole
                 // items, so the 8-pixel steps work.

@@ -150,9 +150,6 @@ partial class Desk
             root.UpdateLayout();
         }
 
-        /// <summary>
-        /// Casting to object makes this a reference comparison between the row's Tag and keep.
-        /// </summary>
-        public bool IsKept(DockPanel r) => r.Tag == (object)keep;
+        public bool IsKept(DockPanel r) => r.Tag == keep;
     }
 }

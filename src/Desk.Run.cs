@@ -143,10 +143,9 @@ internal partial class Desk
         dateLabel.MouseMove+=scope.DateMouseMove;
         dateLabel.MouseLeftButtonUp+=scope.DateMouseUp;
         scope.priorityBtn.Click+=scope.PriorityClicked;
-        foreach (string k in new[]{"work","life"})
+        foreach (string pick in new[]{"work","life"})
         {
             // Each button gets its own CategoryPick, which chooses that category and saves.
-            string pick=k;
             Get<Button>(pick).Click+=new CategoryPick{owner=scope,pick=pick}.CategoryClicked;
         }
         input.PreviewKeyDown+=delegate(object o,System.Windows.Input.KeyEventArgs e)
@@ -183,9 +182,8 @@ internal partial class Desk
                 var move=new MenuItem{Header="移动到显示器"};
                 int n=0;
                 Rect now=Target(Current());
-                foreach(Rect q in screens)
+                foreach(Rect dest in screens)
                 {
-                    Rect dest=q;
                     n++;
                     string text=n==1?"主屏幕":"副屏 "+(n-1);
                     var item=new MenuItem{Header=text,IsChecked=now==dest};
@@ -249,9 +247,8 @@ internal partial class Desk
             }
             menu.Items.Add(toneMenu);
             var idleAlpha=new MenuItem{Header="空闲背景不透明度"};
-            foreach(int p in new[]{2,5,8,15,25,35,55,60,75,100})
+            foreach(int percent in new[]{2,5,8,15,25,35,55,60,75,100})
             {
-                int percent=p;
                 // percent/100.0 is a double, so the check mark uses a 0.001 tolerance: 35 maps to
                 // 0.35.
                 var item=new MenuItem{Header=percent+"%",IsChecked=Math.Abs(IdleAlpha-percent/100.0)<0.001};
@@ -349,7 +346,7 @@ internal partial class Desk
             var grid=(UniformGrid)page.Children[1];
             ((Button)grid.Children[21]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             if(picked.Month!=DateTime.Today.AddMonths(1).Month)throw new Exception("next month");
-            ((Button)((DockPanel)page.Children[0]).Children[0]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)chrome.Children[0]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // The popup is not inside the window, so it gets the window's resources and font
             // before it is captured.
             pop.Resources=w.Resources;
@@ -472,7 +469,7 @@ internal partial class Desk
             if(big.Width!=470||big.Height!=658)throw new Exception("save size");
             mini=true;Layout();mini=false;
             // Folding and unfolding must bring the height back to 658.
-            Layout();if(!(w.Height==658))throw new Exception("fold");
+            Layout();if(w.Height!=658)throw new Exception("fold");
             TestDisplays();
             s.Tasks.Clear();
             foreach(Sparks spark in Get<Grid>("frame").Children.OfType<Sparks>().ToList())Get<Grid>("frame").Children.Remove(spark);

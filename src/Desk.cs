@@ -34,9 +34,8 @@ partial class Desk
     /// </summary>
     void Handles()
     {
-        foreach (var name in new[] { "n", "s", "e", "w", "nw", "se", "ne", "sw" })
+        foreach (var dir in new[] { "n", "s", "e", "w", "nw", "se", "ne", "sw" })
         {
-            string dir = name;
             // Two-letter names are the corners; they are 20×20, while edges are 10 thick and
             // stretch along their side (NaN size plus Stretch alignment).
             bool corner = dir.Length == 2;
@@ -346,8 +345,8 @@ partial class Desk
     }
     void WatchImages(TextBox box, List<string> pictures, Action change)
     {
-        // Removes the picture at the button's Tag from this box's list, as a strip's × does.
-        void RemovePicture(object sender, Button button) { pictures.RemoveAt((int)button.Tag); change(); }
+        // Removes the picture at the given position from this box's list, as a strip's × does.
+        void RemovePicture(int at) { pictures.RemoveAt(at); change(); }
         box.PreviewKeyDown += delegate(object sender, KeyEventArgs e)
         {
             if ((e.Key == Key.V && (e.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0) ||
@@ -357,11 +356,8 @@ partial class Desk
             }
             else if (e.Key == Key.Back && box.CaretIndex == 0 && box.SelectionLength == 0 && pictures.Count > 0)
             {
-                // Backspace at the start of an empty selection removes the last picture; a
-                // temporary Button carries that index in its Tag for RemovePicture.
-                int at = pictures.Count - 1;
-                var button = new Button { Tag = at, Width = 24, Height = 24, VerticalAlignment = VerticalAlignment.Center };
-                e.Handled = true; RemovePicture(null, button);
+                // Backspace at the start of an empty selection removes the last picture.
+                e.Handled = true; RemovePicture(pictures.Count - 1);
                 box.CaretIndex = 0; Keyboard.Focus(box);
             }
         };
@@ -369,8 +365,7 @@ partial class Desk
         // the text paste is cancelled only when pictures were taken.
         DataObject.AddPastingHandler(box, delegate(object sender, DataObjectPastingEventArgs e)
         {
-            IDataObject data = e.SourceDataObject;
-            if (PasteImages(data, pictures, change)) e.CancelCommand();
+            if (PasteImages(e.SourceDataObject, pictures, change)) e.CancelCommand();
         });
     }
     void ViewPicture(FrameworkElement source, string id)
@@ -405,16 +400,15 @@ partial class Desk
         };
         scroll.PreviewMouseWheel += delegate(object x, MouseWheelEventArgs y)
         {
-            var line = (ScrollViewer)x;
             // Clamp, and stop the wheel at the row's ends. Without this, a row scrolled to its
             // end keeps swallowing the wheel and the whole panel refuses to scroll any further.
-            double target = line.HorizontalOffset - y.Delta * 62 / 349.0;
+            double target = scroll.HorizontalOffset - y.Delta * 62 / 349.0;
             // One notch (Delta 120) moves about 21.3 units. At offset 0, a positive delta yields
             // −21.3, clamps back to 0, equals the current offset, and returns unhandled so the
             // wheel bubbles up.
-            double to = Math.Max(0, Math.Min(line.ScrollableWidth, target));
-            if (to == line.HorizontalOffset) return;         // nothing more to show this way
-            line.ScrollToHorizontalOffset(to); y.Handled = true;
+            double to = Math.Max(0, Math.Min(scroll.ScrollableWidth, target));
+            if (to == scroll.HorizontalOffset) return;         // nothing more to show this way
+            scroll.ScrollToHorizontalOffset(to); y.Handled = true;
         };
         rack.Content = scroll;
         for (int i = 0; i < pictures.Count; i++)
