@@ -19,6 +19,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Ink;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -61,13 +62,13 @@ internal partial class Desk
         // Escape while a TextBlock other than the date label holds mouse capture only releases
         // that capture. Marking the key handled stops it from also reaching the focused box, where
         // Escape in input would call Reset.
-        w.PreviewKeyDown += delegate(object o, System.Windows.Input.KeyEventArgs e)
+        w.PreviewKeyDown += delegate(object o, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Escape
-                && System.Windows.Input.Mouse.Captured is TextBlock
-                && System.Windows.Input.Mouse.Captured != Get<TextBlock>("date"))
+            if (e.Key == Key.Escape
+                && Mouse.Captured is TextBlock
+                && Mouse.Captured != Get<TextBlock>("date"))
             {
-                System.Windows.Input.Mouse.Capture(null);
+                Mouse.Capture(null);
                 e.Handled = true;
             }
         };
@@ -123,9 +124,9 @@ internal partial class Desk
         };
         // In the note, Enter without Shift archives the note instead of adding a newline, and
         // Shift+Enter still breaks the line. Input uses the same test to commit a task.
-        note.PreviewKeyDown+=delegate(object o,System.Windows.Input.KeyEventArgs e)
+        note.PreviewKeyDown+=delegate(object o,KeyEventArgs e)
         {
-            if(e.Key==System.Windows.Input.Key.Return&&(System.Windows.Input.Keyboard.Modifiers&System.Windows.Input.ModifierKeys.Shift)==0)
+            if(e.Key==Key.Return&&(Keyboard.Modifiers&ModifierKeys.Shift)==0)
             {
                 e.Handled=true;
                 Archive();
@@ -148,14 +149,14 @@ internal partial class Desk
             // Each button gets its own CategoryPick, which chooses that category and saves.
             Get<Button>(pick).Click+=new CategoryPick{owner=scope,pick=pick}.CategoryClicked;
         }
-        input.PreviewKeyDown+=delegate(object o,System.Windows.Input.KeyEventArgs e)
+        input.PreviewKeyDown+=delegate(object o,KeyEventArgs e)
         {
-            if(e.Key==System.Windows.Input.Key.Return&&(System.Windows.Input.Keyboard.Modifiers&System.Windows.Input.ModifierKeys.Shift)==0)
+            if(e.Key==Key.Return&&(Keyboard.Modifiers&ModifierKeys.Shift)==0)
             {
                 Commit();
                 e.Handled=true;
             }
-            if(e.Key==System.Windows.Input.Key.Escape)Reset();
+            if(e.Key==Key.Escape)Reset();
         };
         Get<Button>("add").Click += delegate{Commit();};
         // Folding and expanding relayout and save at once. Opening the large view also moves focus
@@ -315,7 +316,7 @@ internal partial class Desk
             // .54 is the midpoint of .08 and 1. Blend must reach it at 276 going up and at 414
             // going down, and at 0 it must return its start value.
             if(Math.Abs(Blend(.08,1,276)-.54)>.001||Math.Abs(Blend(1,.08,414)-.54)>.001||Math.Abs(Blend(.54,1,0)-.54)>.001)throw new Exception("fade curve");
-            if(input.Cursor!=System.Windows.Input.Cursors.IBeam||note.Cursor!=System.Windows.Input.Cursors.IBeam||!input.ForceCursor||!note.ForceCursor)throw new Exception("cursor");
+            if(input.Cursor!=Cursors.IBeam||note.Cursor!=Cursors.IBeam||!input.ForceCursor||!note.ForceCursor)throw new Exception("cursor");
             // While input is pinned, Fade(false) must keep light at 1 with checkBlur on. After
             // EndInput, the same call must drop light to IdleAlpha and turn checkBlur off.
             PinInput();
@@ -479,7 +480,7 @@ internal partial class Desk
             if(PasteImages(new DataObject(DataFormats.UnicodeText,"纯文本"),draftPics,DraftStrip))throw new Exception("paste text");
             if(PasteImages(new DataObject(DataFormats.FileDrop,new[]{Path.ChangeExtension(path,".png")}),draftPics,DraftStrip))throw new Exception("paste missing file");
             if(!PasteImages(pasted,draftPics,DraftStrip))throw new Exception("bitmap");
-            var second=new DataObject();var memory=new System.IO.MemoryStream();
+            var second=new DataObject();var memory=new MemoryStream();
             var portable=new PngBitmapEncoder();
             var rendered=new RenderTargetBitmap(300,344,96,96,PixelFormats.Pbgra32);
             rendered.Render(pop);portable.Frames.Add(BitmapFrame.Create(rendered));portable.Save(memory);
