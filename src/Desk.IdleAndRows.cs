@@ -738,9 +738,9 @@ partial class Desk
         var frame = Get<Grid>("frame");
         var rows = Get<StackPanel>("rows");
         var wasOpen = !task.Done;
-        // moving is true only when completing rather than reopening, outside editingTest, with the
+        // animate is true only when completing rather than reopening, outside editingTest, with the
         // system's client-area animation setting on.
-        bool moving = wasOpen && !editingTest && SystemParameters.ClientAreaAnimation;
+        bool animate = wasOpen && !editingTest && SystemParameters.ClientAreaAnimation;
         // The check button's centre, in frame coordinates, is read before Render replaces the
         // rows; Sparks start there.
         Point pt = check.TranslatePoint(new Point(check.ActualWidth / 2, check.ActualHeight / 2), frame);
@@ -748,16 +748,16 @@ partial class Desk
         var before = new Dictionary<object, double>();
         // Positions are keyed by row.Tag, with untagged rows stored under "header"; every child of
         // rows is cast to DockPanel.
-        if (moving)
+        if (animate)
             foreach (DockPanel row in rows.Children)
                 before[row.Tag ?? "header"] = row.TranslatePoint(new Point(), scroll).Y;
 
         task.Done = !task.Done;
         // A failed save restores Done and leaves the list as it was.
         if (!Save()) { task.Done = !task.Done; return; }
-        if (wasOpen && (moving || editingTest)) new Sparks(frame, pt, editingTest);
-        Render(moving && s.DoneClosed ? task : null);
-        if (!moving) return;
+        if (wasOpen && (animate || editingTest)) new Sparks(frame, pt, editingTest);
+        Render(animate && s.DoneClosed ? task : null);
+        if (!animate) return;
 
         // UpdateLayout forces the new rows to be arranged so their positions can be read at once.
         scroll.UpdateLayout();

@@ -380,15 +380,15 @@ internal partial class Desk
             // right after the first task.
             var original=s.Tasks.ToList();
             var first=s.Tasks[0];
-            var moving=s.Tasks[2];
+            var moved=s.Tasks[2];
             var shut=s.Tasks[1];
             // A manual move must survive a save-and-reload round trip too.
             shut.Done=true;
-            if(!Reorder(moving,0)||Ordered()[0]!=moving||Ordered()[2]!=shut||!s.ManualOrder)throw new Exception("up");
+            if(!Reorder(moved,0)||Ordered()[0]!=moved||Ordered()[2]!=shut||!s.ManualOrder)throw new Exception("up");
             Save();
             var manual=Read();
-            if(!manual.ManualOrder||manual.Tasks[0].Title!=moving.Title)throw new Exception("restore manual");
-            if(!Reorder(moving,3)||Ordered()[0]!=first||Ordered()[1]!=moving||Ordered()[2]!=shut)throw new Exception("down");
+            if(!manual.ManualOrder||manual.Tasks[0].Title!=moved.Title)throw new Exception("restore manual");
+            if(!Reorder(moved,3)||Ordered()[0]!=first||Ordered()[1]!=moved||Ordered()[2]!=shut)throw new Exception("down");
             s.Tasks=original;
             s.ManualOrder=false;
             shut.Done=false;
