@@ -2,9 +2,9 @@
  * Builds the task list and runs the memo archive with its "saved" confirmation. Render rebuilds
  * every row from the task list on each change; each row's controls change the task, call Save, and
  * call Render again only if Save succeeds. Archive moves the current memo text and pictures into
- * the history and puts them back if Save fails. ArchiveFeedback, Motion and Tween show the
- * confirmation, skipping animation when editingTest is set or the system turns client-area
- * animation off.
+ * the history and puts them back if Save fails. ArchiveFeedback shows the confirmation through
+ * Tween; Tween and Motion (the history cards' scale) skip animation when editingTest is set or the
+ * system turns client-area animation off.
  */
 using System;
 using System.Collections.Generic;
