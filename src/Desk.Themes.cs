@@ -88,8 +88,8 @@ partial class Desk
 
         public void AlphaClicked(object sender, RoutedEventArgs e)
         {
-            // Tone 3 keeps its own transparency in NightAlpha; other tones use QuietAlpha. percent is
-            // a percentage, so 80 stores 0.8.
+            // Tone 3 keeps its own transparency in NightAlpha; other tones use QuietAlpha. percent
+            // is a percentage, so 80 stores 0.8.
             if (menu.desk.s.Tone == 3) menu.desk.s.NightAlpha = percent / 100d; else menu.desk.s.QuietAlpha = percent / 100d;
             menu.desk.DrawLight(menu.desk.light);
             menu.desk.Save();
